@@ -38,7 +38,7 @@ namespace UnInstallAgentUtilities.Tests
             Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
         }
 
-        public AgentSandbox(Func<string, string> a_EditConfig = null)
+        public AgentSandbox()
         {
             Registry.LocalMachine.DeleteSubKeyTree("SYSTEM", false);
             Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE", false);
@@ -55,8 +55,12 @@ namespace UnInstallAgentUtilities.Tests
 
             AgentPath = Path.Combine(Root, "Agent");
             CopyFolder(Path.Combine(RepoRoot, "stubs", "SampleAgent"), AgentPath);
-            string l_szConfig = File.ReadAllText(ConfigPath(AgentPath)).Replace("http://127.0.0.1:8787", ServerUrl);
-            File.WriteAllText(ConfigPath(AgentPath), a_EditConfig == null ? l_szConfig : a_EditConfig(l_szConfig));
+            EditConfig(c => c.Replace("http://127.0.0.1:8787", ServerUrl));
+        }
+
+        public void EditConfig(Func<string, string> a_Edit)
+        {
+            File.WriteAllText(ConfigPath(AgentPath), a_Edit(File.ReadAllText(ConfigPath(AgentPath))));
         }
 
         public static string ConfigPath(string a_szFolder)
@@ -97,9 +101,25 @@ namespace UnInstallAgentUtilities.Tests
             return l_pProcess;
         }
 
-        public static string Log(string a_szProgramFolder)
+        /// <summary>The program's log in that folder, after waiting up to a_iTimeoutMs for a_szText in it.</summary>
+        public static string Log(string a_szProgramFolder, string a_szText = null, int a_iTimeoutMs = 0)
         {
-            return File.ReadAllText(Path.Combine(a_szProgramFolder, "logs", "UnInstallAgentUtilities.log"));
+            string l_szPath = Path.Combine(a_szProgramFolder, "logs", "UnInstallAgentUtilities.log");
+            for (Stopwatch l_pWatch = Stopwatch.StartNew(); ; Thread.Sleep(100))
+            {
+                string l_szLog = "";
+                if (File.Exists(l_szPath))
+                {
+                    using (StreamReader l_pReader = new StreamReader(new FileStream(l_szPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    {
+                        l_szLog = l_pReader.ReadToEnd();
+                    }
+                }
+                if (a_szText == null || l_szLog.Contains(a_szText) || l_pWatch.ElapsedMilliseconds > a_iTimeoutMs)
+                {
+                    return l_szLog;
+                }
+            }
         }
 
         public string WriteReportFile()
