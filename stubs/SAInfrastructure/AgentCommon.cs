@@ -39,6 +39,8 @@ namespace FenbeRex.SAAgentCommon
 
     public class DeleteRegistryUtilities
     {
+        internal const string UNINSTALL_REGISTRY_PATH = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\";
+
         /// <summary>Deletes a key under HKLM, with its subkeys when asked; an absent key counts as deleted.</summary>
         public bool DeleteRegKey(string a_szKeyPath, bool a_bDeleteSubKeyTree)
         {
@@ -59,8 +61,6 @@ namespace FenbeRex.SAAgentCommon
                 return false;
             }
         }
-
-        internal const string UNINSTALL_REGISTRY_PATH = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\";
     }
 
     public class FeatureDevicePackManagerEngine

@@ -48,14 +48,22 @@ namespace UnInstallAgentUtilities.Tests
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
-            m_Server.OutputDataReceived += (s, e) => { if (e.Data != null) lock (m_ServerLines) m_ServerLines.Add(e.Data); };
-            m_Server.BeginOutputReadLine();
-            ServerUrl = "http://" + ServerLines("listening on", 10000).First().Split(' ').Last();
-            m_ServerLines.RemoveAt(0);
+            try
+            {
+                m_Server.OutputDataReceived += (s, e) => { if (e.Data != null) lock (m_ServerLines) m_ServerLines.Add(e.Data); };
+                m_Server.BeginOutputReadLine();
+                ServerUrl = "http://" + ServerLines("listening on", 10000).First().Split(' ').Last();
+                m_ServerLines.RemoveAt(0);
 
-            AgentPath = Path.Combine(Root, "Agent");
-            CopyFolder(Path.Combine(RepoRoot, "stubs", "SampleAgent"), AgentPath);
-            EditConfig(c => c.Replace("http://127.0.0.1:8787", ServerUrl));
+                AgentPath = Path.Combine(Root, "Agent");
+                CopyFolder(Path.Combine(RepoRoot, "stubs", "SampleAgent"), AgentPath);
+                EditConfig(c => c.Replace("http://127.0.0.1:8787", ServerUrl));
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public void EditConfig(Func<string, string> a_Edit)
