@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using Microsoft.Win32;
 using Xunit;
 
@@ -74,6 +75,12 @@ namespace UnInstallAgentUtilities.Tests
         public static string ConfigPath(string a_szFolder)
         {
             return Path.Combine(a_szFolder, "Configuration", "AgentConfigurationFile.xml");
+        }
+
+        /// <summary>The value of a property in the agent's config file.</summary>
+        public string ConfigValue(string a_szProperty)
+        {
+            return XDocument.Load(ConfigPath(AgentPath)).Descendants("Property").Single(p => (string)p.Attribute("name") == a_szProperty).Attribute("value").Value;
         }
 
         /// <summary>Copies the program's build output into a folder and returns that folder.</summary>

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Xml.Linq;
 using Xunit;
 
 namespace UnInstallAgentUtilities.Tests
@@ -10,12 +9,6 @@ namespace UnInstallAgentUtilities.Tests
     public class CleanMsiTests
     {
         const string PATCH_MANAGEMENT_PRODUCT = AgentSandbox.UNINSTALL + "{A0707C59-4B32-48B8-94ED-73BB68E1C569}";
-
-        static string StartupProperty(AgentSandbox a_pSandbox)
-        {
-            return XDocument.Load(AgentSandbox.ConfigPath(a_pSandbox.AgentPath)).Descendants("Property")
-                .Single(p => (string)p.Attribute("name") == "AgentStartupProperty").Attribute("value").Value;
-        }
 
         [Fact]
         public void CleanMsiRemovesTheThirdPartyPartsAndKeepsTheAgent()
@@ -47,7 +40,7 @@ namespace UnInstallAgentUtilities.Tests
                 Assert.True(AgentSandbox.KeyExists(AgentSandbox.SERVICES + "FenbeRexAgent"));
                 Assert.True(AgentSandbox.KeyExists("SOFTWARE\\FenbeRex\\Agent"));
                 Assert.True(File.Exists(Path.Combine(l_pSandbox.AgentPath, "UnInstallAgentUtilities.exe")));
-                Assert.Equal("UninstallAgentFromMsi", StartupProperty(l_pSandbox));
+                Assert.Equal("UninstallAgentFromMsi", l_pSandbox.ConfigValue("AgentStartupProperty"));
                 Assert.Contains("Agent un-deployed from the host machine using MSI", l_pSandbox.ServerLines("activityLogEntry", 5000).Last());
             }
         }
@@ -63,7 +56,7 @@ namespace UnInstallAgentUtilities.Tests
 
                 l_pSandbox.Run(l_pSandbox.AgentPath, "CleanMSI");
 
-                Assert.Equal("UninstalledAgentFromMsi", StartupProperty(l_pSandbox));
+                Assert.Equal("UninstalledAgentFromMsi", l_pSandbox.ConfigValue("AgentStartupProperty"));
                 Assert.DoesNotContain(l_pSandbox.ServerLines(), l => l.Contains("activityLogEntry"));
             }
         }

@@ -13,11 +13,6 @@ namespace UnInstallAgentUtilities.Tests
             a_pSandbox.EditConfig(c => c.Replace("\"PATCH_PROXY_AGENT_MODE\" value=\"false\"", "\"PATCH_PROXY_AGENT_MODE\" value=\"true\""));
         }
 
-        static string PackValue(AgentSandbox a_pSandbox, string a_szPack)
-        {
-            return XDocument.Load(AgentSandbox.ConfigPath(a_pSandbox.AgentPath)).Descendants("Property").Single(p => (string)p.Attribute("name") == a_szPack).Attribute("value").Value;
-        }
-
         [Fact]
         public void LastPackRemovedTakesTheWholeAgentAndReportsThroughTheRds()
         {
@@ -49,8 +44,8 @@ namespace UnInstallAgentUtilities.Tests
 
                 l_pSandbox.Run(l_szProgram, "ClassicUninstall", "QuietMode", l_pSandbox.AgentPath, AgentSandbox.NO_SUCH_PID);
 
-                Assert.Equal("false", PackValue(l_pSandbox, "CLASSIC_AGENT_MODE"));
-                Assert.Equal("true", PackValue(l_pSandbox, "PATCH_PROXY_AGENT_MODE"));
+                Assert.Equal("false", l_pSandbox.ConfigValue("CLASSIC_AGENT_MODE"));
+                Assert.Equal("true", l_pSandbox.ConfigValue("PATCH_PROXY_AGENT_MODE"));
                 Assert.True(AgentSandbox.KeyExists(AgentSandbox.SERVICES + "FenbeRexAgent"));
                 Assert.Empty(Directory.GetFiles(Path.Combine(l_pSandbox.AgentPath, "PackManagerUpdater"), "*.xml"));
                 Assert.Contains("Agent un-deployed by RDS", l_pSandbox.ServerLines("activityLogEntry", 5000).Last());
@@ -72,7 +67,7 @@ namespace UnInstallAgentUtilities.Tests
                 XDocument l_pUpdate = XDocument.Load(l_szUpdateFile);
                 Assert.Equal("1", l_pUpdate.Descendants("Uninstall").Single().Value);
                 Assert.Equal("PATCH_PROXY_AGENT_MODE", l_pUpdate.Descendants("SelectFeatureOperation").Single().Value);
-                Assert.Equal("true", PackValue(l_pSandbox, "PATCH_PROXY_AGENT_MODE"));
+                Assert.Equal("true", l_pSandbox.ConfigValue("PATCH_PROXY_AGENT_MODE"));
                 Assert.Contains("Agent un-deployed by RDS", l_pSandbox.ServerLines("activityLogEntry", 5000).Last());
             }
         }
