@@ -715,8 +715,8 @@ namespace UnInstallAgentUtilities
                     goto L0;
                 }
 
-                // Wait up to 5 seconds for the process to stop
-                if (!l_pProcess.WaitForExit(5000))
+                // Wait up to 5 seconds for the process to stop (polled: under Mono, WaitForExit on a process that is not our child returns false at once)
+                if (!SpinWait.SpinUntil(() => { l_pProcess.Refresh(); return l_pProcess.HasExited; }, 5000))
                 {
                     a_szErrorMsg = string.Format("Warning: The process {0}, hasn't stopped", "UnInstallAgentUtilities.exe");
                     Log4cplus.ERROR_LogMessage(a_szErrorMsg);
