@@ -40,6 +40,7 @@ namespace UnInstallAgentUtilities.Tests
                     l_pDialog.Init("SomeUninstall", l_pSandbox.AgentPath, int.MaxValue);
                     l_pDialog.ShowDialog();
                 });
+                l_pUiThread.IsBackground = true;
                 l_pUiThread.SetApartmentState(ApartmentState.STA);
                 l_pUiThread.Start();
 
@@ -50,7 +51,8 @@ namespace UnInstallAgentUtilities.Tests
                 {
                     l_pExit = l_pDialog.Controls.Find("m_ErrorExitBut", false).Single();
                     l_pStatus = l_pDialog.Controls.Find("m_Status", false).Single();
-                    return l_pExit.Visible;
+                    // Exit is visible until Load hides it, so wait for the failure text as well.
+                    return l_pExit.Visible && l_pStatus.Text.Contains("SomeUninstall");
                 }));
                 Assert.True(SpinWait.SpinUntil(l_ExitShown, 30000));
                 Thread.Sleep(1000);
