@@ -176,29 +176,33 @@ namespace UnInstallAgentUtilities
             Log4cplus.DEBUG_LogMessage("Enter");
 
             String l_szErrorDescription = null;
+            // This runs on the worker thread, so the controls are changed through Invoke on the
+            // thread that owns them.
+            MethodInvoker l_pShowError = delegate
+            {
+                m_ErrorExitBut.Visible = true;
+                m_Status.Text = l_szErrorDescription;
+                m_Status.ForeColor = Color.Red;
+            };
 
             try
             {
-                // The uninstall runs only after the engine's Init succeeds. Either failure shows
-                // its description in red and reveals Exit.
+                // The uninstall runs only after the engine's Init succeeds. Either failure, or an
+                // exception, shows its description in red and reveals Exit.
                 if(!m_oUninstallAgentEngine.Init(m_szDeletePath , m_ProcessID , ref l_szErrorDescription))
                 {
-                    m_ErrorExitBut.Visible = true;
-                    m_Status.Text = l_szErrorDescription;
-                    m_Status.ForeColor = Color.Red;
+                    Invoke(l_pShowError);
                 }
                 else if (!m_oUninstallAgentEngine.UninstallFeatureDevicePack(m_szUnInstallType, ref l_szErrorDescription))
                 {
-                    m_ErrorExitBut.Visible = true;
-                    m_Status.Text = l_szErrorDescription;
-                    m_Status.ForeColor = Color.Red;
+                    Invoke(l_pShowError);
                 }
             }
             catch (Exception e1)
             {
-                // Exceptions are only logged. Exit stays hidden, so the dialog closes as it does
-                // on success.
-                Log4cplus.ERROR_LogMessage(string.Format("Exception occurred ,System Error {0}, System Description {1}", Marshal.GetLastWin32Error(), e1.Message));
+                l_szErrorDescription = string.Format("Exception occurred ,System Error {0}, System Description {1}", Marshal.GetLastWin32Error(), e1.Message);
+                Log4cplus.ERROR_LogMessage(l_szErrorDescription);
+                Invoke(l_pShowError);
             }
 
             Log4cplus.DEBUG_LogMessage("Leave");

@@ -33,6 +33,8 @@ namespace UnInstallAgentUtilities.Tests
         {
             using (AgentSandbox l_pSandbox = new AgentSandbox())
             {
+                // Makes a control changed from the worker thread throw, as a debugger does on Windows.
+                Control.CheckForIllegalCrossThreadCalls = true;
                 AgentUnInstallDlg l_pDialog = null;
                 Thread l_pUiThread = new Thread(() =>
                 {
