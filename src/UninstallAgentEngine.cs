@@ -378,17 +378,15 @@ namespace UnInstallAgentUtilities
                 ReportProgress("Removing Agent Products registration");
                 Log4cplus.INFO_LogMessage(string.Format("Info: Delete agent values from Add/Remove programs"));
                 // Both Add/Remove Programs records are attempted, whether or not the first removal
-                // succeeds.
-                l_bStatus = m_pPackDeviceManagementEngine.RemoveAgentClassicModeRecord();
-                if (!l_bStatus)
+                // succeeds. Neither overwrites a failure of the folder or of the other record.
+                if (!m_pPackDeviceManagementEngine.RemoveAgentClassicModeRecord())
                 {
                     a_szErrorMsg = string.Format("Error Failed to delete agent from uninstall registry");
                     Log4cplus.ERROR_LogMessage(a_szErrorMsg);
                     l_bStatus = false;
                 }
 
-                l_bStatus = m_pPackDeviceManagementEngine.RemoveAgentProxyPatchManagementRecord();
-                if (!l_bStatus)
+                if (!m_pPackDeviceManagementEngine.RemoveAgentProxyPatchManagementRecord())
                 {
                     a_szErrorMsg = string.Format("Error Failed to delete agent from uninstall registry");
                     Log4cplus.ERROR_LogMessage(a_szErrorMsg);

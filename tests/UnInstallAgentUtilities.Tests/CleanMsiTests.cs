@@ -91,5 +91,33 @@ namespace UnInstallAgentUtilities.Tests
                 Assert.False(AgentSandbox.KeyExists(AgentSandbox.SERVICES + "FenbeRexAgent"));
             }
         }
+
+        [Fact]
+        public void UninstallFromMsiFailsWhenTheAgentFolderStays()
+        {
+            using (AgentSandbox l_pSandbox = new AgentSandbox())
+            {
+                l_pSandbox.RegisterAgentService();
+                AgentSandbox.SetKey(AgentSandbox.UNINSTALL + "FenbeRexAgent", "DisplayName", "FenbeRex Agent");
+                // An immutable file (chattr needs root, as CI runs) keeps the folder, as a file held open does on Windows.
+                string l_szHeldFile = Path.Combine(l_pSandbox.AgentPath, "held.dll");
+                File.WriteAllText(l_szHeldFile, "");
+                Process.Start("chattr", "+i \"" + l_szHeldFile + "\"").WaitForExit();
+                try
+                {
+                    string l_szMessage = null;
+
+                    Assert.False(new UninstallAgentEngine().UninstallFromMsi(l_pSandbox.AgentPath, ref l_szMessage));
+
+                    Assert.Equal("Error: Failed to delete agent folder", l_szMessage);
+                    Assert.True(File.Exists(l_szHeldFile));
+                    Assert.False(AgentSandbox.KeyExists(AgentSandbox.UNINSTALL + "FenbeRexAgent"));
+                }
+                finally
+                {
+                    Process.Start("chattr", "-i \"" + l_szHeldFile + "\"").WaitForExit();
+                }
+            }
+        }
     }
 }
