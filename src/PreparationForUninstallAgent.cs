@@ -663,7 +663,7 @@ namespace UnInstallAgentUtilities
             {
                 // MoveFileEx with a null target and MOVEFILE_DELAY_UNTIL_REBOOT deletes the file
                 // at the next restart. Registering this needs administrator rights. A failure is
-                // logged and the loop goes on with the next file.
+                // logged, the loop goes on with the next file, and false is returned.
                 String l_szFile;
 
                 //1:> Iterate over list
@@ -673,10 +673,10 @@ namespace UnInstallAgentUtilities
                     l_szFile = Path.Combine(a_szTempEnvironmentPath, l_szName);
 
                     //3:> Mark file for deletion on next reboot
-                    l_bResult = ExternCalls.MoveFileEx(l_szFile, null, MoveFileFlags.MOVEFILE_DELAY_UNTIL_REBOOT);
-                    if (!l_bResult)
+                    if (!ExternCalls.MoveFileEx(l_szFile, null, MoveFileFlags.MOVEFILE_DELAY_UNTIL_REBOOT))
                     {
                         Log4cplus.ERROR_LogMessage(String.Format("Error: Failed to mark file for deletion {0}", l_szFile));
+                        l_bResult = false;
                     }
                 }
             }

@@ -391,6 +391,7 @@ namespace UnInstallAgentUtilities
                 {
                     Log4cplus.INFO_LogMessage(String.Format("Info: The uninstall agent process start  the GUI uninstall process"));
                     l_objAgentUnInstallDlg.ShowDialog();
+                    l_objAgentUnInstallDlg.Dispose();
                     Log4cplus.INFO_LogMessage(String.Format("Info: The uninstall agent process finish the GUI uninstall process"));
                 }
             }

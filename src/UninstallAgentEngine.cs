@@ -1517,6 +1517,7 @@ namespace UnInstallAgentUtilities
                 l_pPostToServerMsgQ = new PostToServerMsgQ();
                 if (!l_pPostToServerMsgQ.Init())
                 {
+                    l_pError.SetError(0, "Failed to init Post To Server MsgQ");
                     Log4cplus.ERROR_LogMessage("Failed to init Post To Server MsgQ");
                     goto L0;
 
@@ -1770,6 +1771,10 @@ namespace UnInstallAgentUtilities
         #region IDisposable Members
         public void Dispose()
         {
+            if (m_pAgentServiceController != null)
+            {
+                m_pAgentServiceController.Dispose();
+            }
         }
         #endregion
     }

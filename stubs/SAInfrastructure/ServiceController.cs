@@ -18,7 +18,7 @@ namespace System.ServiceProcess
         Paused = 7
     }
 
-    public class ServiceController
+    public class ServiceController : System.ComponentModel.Component
     {
         internal const string SERVICES_REGISTRY_PATH = "SYSTEM\\CurrentControlSet\\Services\\";
 
